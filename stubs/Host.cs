@@ -252,7 +252,7 @@ namespace PhoneStandIn
         {
             string reason = target == null ? "there is no " + name + " on the screen" : null;
             FrameworkElement child = null, top = null;
-            for (var e = target; e != null && reason == null; child = e, e = e.Parent)
+            for (var e = target; e != null && top != Page && reason == null; child = e, e = e.Parent)
             {
                 top = e;
                 if (e.Visibility == Visibility.Collapsed || e is Pivot pivot && child != null && pivot.SelectedItem != child)

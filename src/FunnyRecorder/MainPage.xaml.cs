@@ -795,8 +795,6 @@ namespace FunnyRecorder
                 // succeeds.
                 uploadingFileStream = new IsolatedStorageFileStream(
                     selRecItem.Name, FileMode.Open, isoStore);
-                liveClient.UploadCompleted += new EventHandler<LiveOperationCompletedEventArgs>(liveClient_UploadCompleted);
-                liveClient.UploadProgressChanged += new EventHandler<LiveUploadProgressChangedEventArgs>(liveClient_UploadProgressChanged);
                 liveClient.UploadAsync("me/skydrive", selRecItem.Name,
                     uploadingFileStream);
                 openUploadingPopup();
@@ -821,7 +819,7 @@ namespace FunnyRecorder
             if (e.Error == null)
                 MessageBox.Show(AppResources.msgUploadCompleted, AppResources.txtInformation, MessageBoxButton.OK);
             else
-                MessageBox.Show(AppResources.msgUploadFailed, AppResources.txtError, MessageBoxButton.OK);
+                MessageBox.Show(String.Format(AppResources.msgUploadFailed, e.Error.Message), AppResources.txtError, MessageBoxButton.OK);
         }
 
         // ApplicationBarMenuItem review click event
@@ -875,6 +873,8 @@ namespace FunnyRecorder
             {
                 liveSession = e.Session;
                 liveClient = new LiveConnectClient(liveSession);
+                liveClient.UploadCompleted += new EventHandler<LiveOperationCompletedEventArgs>(liveClient_UploadCompleted);
+                liveClient.UploadProgressChanged += new EventHandler<LiveUploadProgressChangedEventArgs>(liveClient_UploadProgressChanged);
                 MessageBox.Show(AppResources.msgLogged, AppResources.txtInformation, MessageBoxButton.OK);
                 // adjusting the list items
                 var tempRecords = new RecordsCollection();
@@ -952,7 +952,7 @@ namespace FunnyRecorder
                 savePopup.HorizontalOffset = 25;
             }
             // setting default name
-            recordName.Text = AppResources.txtRecordNum + (records.Count + 1).ToString();
+            recordName.Text = String.Format(AppResources.txtRecordNum, records.Count + 1);
             // hide appBar
             this.ApplicationBar.IsVisible = false;
             // showing the popup
