@@ -93,6 +93,9 @@ namespace FunnyRecorder.Tests
 
         internal static byte[] Recorded(this Host host) => host.Page.Field<MemoryStream>("memoryStream").ToArray();
 
+        /// <summary>The duration of a take as the page shows it.</summary>
+        internal static string Shown(byte[] wav) => TimeSpan.FromSeconds((wav.Length - 44) / 32000.0).ToString(@"mm\:ss\.f");
+
         internal static RecorderState State(this Host host) => host.Page.Field<RecorderState>("recorderState");
     }
 }
