@@ -11,14 +11,7 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
 
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems) { RemovedItems = removedItems; AddedItems = addedItems; }
-
-        public IList RemovedItems { get; }
-
-        public IList AddedItems { get; }
-    }
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 
@@ -156,9 +149,8 @@ namespace System.Windows.Controls
             {
                 if (Equals(value, selectedItem))
                     return;
-                var removed = selectedItem == null ? new object[0] : new[] { selectedItem };
                 selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, value == null ? new object[0] : new[] { value }));
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
             }
         }
 
@@ -187,18 +179,12 @@ namespace System.Windows.Controls.Primitives
     {
         public event RoutedEventHandler Click;
 
-        internal virtual void OnClick() => Click?.Invoke(this, new RoutedEventArgs());
+        internal void OnClick() => Click?.Invoke(this, new RoutedEventArgs());
     }
 
     public class ToggleButton : ButtonBase
     {
         public bool? IsChecked { get; set; } = false;
-
-        internal override void OnClick()
-        {
-            IsChecked = !IsChecked.Value;
-            base.OnClick();
-        }
     }
 
     public class RangeBase : Control
@@ -217,7 +203,7 @@ namespace System.Windows.Controls.Primitives
                 double old = this.value;
                 this.value = value;
                 if (old != value)
-                    ValueChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<double>(old, value));
+                    ValueChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<double>());
             }
         }
 

@@ -65,9 +65,7 @@ namespace Microsoft.Live
     {
         private readonly Dispatcher dispatcher = Dispatcher.Current;
 
-        public LiveConnectClient(LiveConnectSession session) { Session = session; }
-
-        public LiveConnectSession Session { get; }
+        public LiveConnectClient(LiveConnectSession session) { }
 
         public event EventHandler<LiveOperationCompletedEventArgs> UploadCompleted;
 

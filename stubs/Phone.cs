@@ -40,7 +40,7 @@ namespace Microsoft.Phone.Controls
             return !e.Cancel;
         }
 
-        internal void NavigatedFrom() => OnNavigatedFrom(new NavigationEventArgs(null));
+        internal void NavigatedFrom() => OnNavigatedFrom(new NavigationEventArgs());
     }
 
     public class Pivot : Control
@@ -60,9 +60,8 @@ namespace Microsoft.Phone.Controls
             {
                 if (value == selectedItem)
                     return;
-                var removed = selectedItem == null ? new object[0] : new[] { selectedItem };
                 selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, new[] { value }));
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
             }
         }
 

@@ -37,14 +37,7 @@ namespace System.Windows
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
-    public class RoutedPropertyChangedEventArgs<T> : RoutedEventArgs
-    {
-        public RoutedPropertyChangedEventArgs(T oldValue, T newValue) { OldValue = oldValue; NewValue = newValue; }
-
-        public T OldValue { get; }
-
-        public T NewValue { get; }
-    }
+    public class RoutedPropertyChangedEventArgs<T> : RoutedEventArgs { }
 
     public delegate void RoutedPropertyChangedEventHandler<T>(object sender, RoutedPropertyChangedEventArgs<T> e);
 
@@ -139,12 +132,6 @@ namespace System.Windows
             base.InsertItem(index, item);
             FrameworkElement.Adopt(owner, item);
         }
-
-        protected override void SetItem(int index, UIElement item)
-        {
-            base.SetItem(index, item);
-            FrameworkElement.Adopt(owner, item);
-        }
     }
 
     public class DataTemplate
@@ -209,10 +196,5 @@ namespace System.Windows.Media
 
 namespace System.Windows.Navigation
 {
-    public class NavigationEventArgs : EventArgs
-    {
-        internal NavigationEventArgs(Uri uri) { Uri = uri; }
-
-        public Uri Uri { get; }
-    }
+    public class NavigationEventArgs : EventArgs { }
 }
