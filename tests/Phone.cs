@@ -28,6 +28,8 @@ namespace FunnyRecorder.Tests
         [ModuleInitializer]
         internal static void Setup()
         {
+            // the host waits on a thread of the pool, where the sound's timer needs threads too
+            System.Threading.ThreadPool.SetMinThreads(8, 8);
             Directory.CreateDirectory(Folder);
             string microphone = Path.Combine(Folder, "microphone.wav");
             var wav = new MemoryStream();
