@@ -141,7 +141,7 @@ namespace PhoneStandIn
             {
                 case "tap": Tap(argument); break;
                 case "type": Type(argument); break;
-                case "select": Select(argument); break;
+                case "select": Select(argument.Split(' ')); break;
                 case "slide": Slide(argument); break;
                 case "hold": Hold(argument); break;
                 case "back":
@@ -191,25 +191,30 @@ namespace PhoneStandIn
             }
         }
 
-        private void Select(string argument)
+        // true when item words[1] of the list or pivot words[0] is tapped
+        private bool Select(string[] words)
         {
-            string[] words = argument.Split(' ');
             var target = Page.FindName(words[0]) as FrameworkElement;
             int index = int.Parse(words[1], CultureInfo.InvariantCulture);
             if (!Reachable(target, words[0]))
-                return;
+                return false;
             if (target is Pivot pivot && index < pivot.Items.Count)
                 pivot.SelectedIndex = index;
             else if (target is ListBox list && index < list.Items.Count)
                 list.SelectedIndex = index;
             else
+            {
                 Print("[phone] " + words[0] + " has no item " + index);
+                return false;
+            }
+            return true;
         }
 
         private void Slide(string argument)
         {
             string[] words = argument.Split(' ');
-            if (Reachable(Page.FindName(words[0]) as FrameworkElement, words[0]) && Page.FindName(words[0]) is Slider slider)
+            var slider = Page.FindName(words[0]) as Slider;
+            if (Reachable(slider, words[0]))
                 slider.Value = Math.Clamp(double.Parse(words[1], CultureInfo.InvariantCulture), slider.Minimum, slider.Maximum);
         }
 
@@ -218,16 +223,11 @@ namespace PhoneStandIn
         {
             string[] words = argument.Split(' ', 3);
             var list = Page.FindName(words[0]) as ListBox;
-            int index = int.Parse(words[1], CultureInfo.InvariantCulture);
-            if (!Reachable(list, words[0]))
+            if (list == null)
+                Print("[phone] there is no list " + words[0]);
+            if (list == null || !Select(words))
                 return;
-            if (index >= list.Items.Count)
-            {
-                Print("[phone] " + words[0] + " has no item " + index);
-                return;
-            }
-            list.SelectedIndex = index;
-            var menu = Tree(ItemView(list, list.Items[index])).Select(ContextMenuService.GetContextMenu).FirstOrDefault(m => m != null);
+            var menu = Tree(ItemView(list, list.SelectedItem)).Select(ContextMenuService.GetContextMenu).FirstOrDefault(m => m != null);
             var items = menu?.Items.OfType<MenuItem>().ToList() ?? new List<MenuItem>();
             Print("[context menu] " + string.Join(", ", items.Select(i => i.Header)));
             var chosen = items.FirstOrDefault(i => Equals(i.Header, words[2]));

@@ -65,16 +65,17 @@ namespace PhoneStandIn
                 }
                 Type owner = ResolveType(child.Name.Namespace + child.Name.LocalName.Substring(0, dot));
                 string property = child.Name.LocalName.Substring(dot + 1);
+                PropertyInfo info = target.GetType().GetProperty(property);
                 if (!owner.IsInstanceOfType(target))
                     owner.GetMethod("Set" + property).Invoke(null, new[] { target, Create(child.Elements().First()) });
-                else if (target.GetType().GetProperty(property).GetValue(target) is ResourceDictionary resources)
+                else if (info.GetValue(target) is ResourceDictionary resources)
                 {
                     foreach (var resource in child.Elements())
                         resources[(string)resource.Attribute(X + "Key")] = Create(resource);
                     scopes.Add(resources);
                 }
                 else
-                    target.GetType().GetProperty(property).SetValue(target, Create(child.Elements().First()));
+                    info.SetValue(target, Create(child.Elements().First()));
             }
             scopes.RemoveRange(scopeCount, scopes.Count - scopeCount);
             if (target == root && root is FrameworkElement element)
