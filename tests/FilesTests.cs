@@ -30,6 +30,11 @@ namespace FunnyRecorder.Tests
             Assert.Contains("- Record 1.wav | " + Phone.Shown(first) + Environment.NewLine + "    - Hello.wav | " + Phone.Shown(host.Recorded()), output.ToString());
             var records = host.Page.Field<RecordsCollection>("records");
             Assert.Equal(host.Recorded().Length, records.Single(r => r.Name == "Hello.wav").Size);
+
+            // a name that the storage refuses is an error, and the list keeps its two records
+            host.Do("select pivot 0\ntap Save\ntype a/b\ntap Save");
+            Assert.Contains("[message box: Error]", output.ToString());
+            Assert.Equal(2, records.Count);
         }
 
         [Fact]
@@ -100,6 +105,11 @@ namespace FunnyRecorder.Tests
             Assert.Contains("app bar: 信息 [info.png] (disabled), Pause [play.png], Stop [stop.png] (disabled), Delete [delete.png] (disabled)", output.ToString());
             Assert.Equal(new[] { "Record 3.wav", "records.xml" }, Phone.StoredNames());
             Assert.Equal("Record 3.wav", host.Page.Field<RecordsCollection>("records").Single().Name);
+
+            // a delete while recording leaves the take recording, to be stopped
+            host.Do("select pivot 0\ntap Record\nselect pivot 1\nselect listboxRecords 0\ntap Delete\ntap Stop");
+            Assert.Equal(RecorderState.CanPlay, host.State());
+            Assert.DoesNotContain("refused", output.ToString());
         }
 
         [Fact]
@@ -118,7 +128,8 @@ namespace FunnyRecorder.Tests
             Assert.Equal(new[] { "Record 1.wav", "Record 2.wav", "records.xml" }, Phone.StoredNames());
             host.Do("hold listboxRecords 0 Rename\ntype New\ntap ok");
             Assert.Equal(first, Phone.Stored("New.wav"));
-            host.Do("hold listboxRecords 0 Rename\ntype Record 2\ntap ok\nback\nback");
+            host.Do("hold listboxRecords 0 Rename\ntype Record 2\ntap ok\nhold listboxRecords 0 Rename\ntype a/b\ntap ok\nback\nback");
+            Assert.Contains("[message box: Error]", output.ToString());
 
             Assert.Equal(new[] { "Record 2.wav", "records.xml" }, Phone.StoredNames());
             Assert.Equal(first, Phone.Stored("Record 2.wav"));

@@ -62,6 +62,13 @@ namespace FunnyRecorder.Tests
             Assert.Equal(9600, BitConverter.ToInt32(host.Recorded(), 40));
             Assert.Contains("text txtDuration: 00:00.3", output.ToString());
             Assert.Contains("button btnPlayTile: Play", output.ToString());
+
+            // a take stopped by hand leaves the next one the whole limit, here 1 s
+            foreach (string field in new[] { "maxRecordingTime", "recordingTimeLast" })
+                typeof(MainPage).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(host.Page, 1000.0);
+            host.Take(600);
+            host.Do("tap Record\nwait 700");
+            Assert.Equal(RecorderState.Recording, host.State());
         }
 
         [Fact]
@@ -90,7 +97,18 @@ namespace FunnyRecorder.Tests
             Assert.Equal(RecorderState.CanPlay, host.State());
             Assert.EndsWith("menu: About, Review, Upload to Skydrive" + Environment.NewLine, output.ToString());
             Assert.Contains("app bar: Record [record2.png], Pause [play.png], Stop [stop.png] (disabled), Save [save.png]", output.ToString());
+
+            // backwards (its toggle is hidden on the page) plays the samples from the last one, a new take too
+            host.Page.Field<System.Windows.Controls.Primitives.ToggleButton>("tglBackwards").IsChecked = true;
+            for (int take = 0; take < 2; take++)
+            {
+                host.Do("tap Pause\ntap Stop");
+                Assert.Equal(Samples(host.Recorded()).Reverse(), Samples(File.ReadAllBytes(Phone.Speaker)));
+                host.Take(300);
+            }
         }
+
+        static short[] Samples(byte[] wav) => Enumerable.Range(0, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, 44 + 2 * i)).ToArray();
 
         [Fact]
         public void WavManagerWritesAHeaderOf16BitMonoAndFillsItsSizes()

@@ -50,7 +50,7 @@ namespace FunnyRecorder
         RecordsCollection records;
         /// <summary>
         /// These are milliseconds. recordingTimeLast counts down during recording and is reset to
-        /// the maximum when the time limit is reached.
+        /// the maximum when the take stops, by Stop or at the time limit.
         /// </summary>
         double maxRecordingTime;
         double recordingTimeLast;
@@ -206,7 +206,7 @@ namespace FunnyRecorder
                 // setting the RecordInstance
                 recInstance = new RecordInstance(sfx.CreateInstance(), sfx.Duration);
                 recInstance.Pitch = (float)sliderPitch.Value;
-                recInstance.Volume = 1f;
+                recInstance.Volume = (float)sliderVolume.Value;
                 // duration manual set
                 pbDuration.Maximum = sfx.Duration.TotalMilliseconds;
                 // handling the RecordInstance events
@@ -441,15 +441,18 @@ namespace FunnyRecorder
                 if (microphone.State == MicrophoneState.Stopped)
                     microphone.Start();
                 else
-                    new InvalidOperationException("Microphone cannot be in started state!");
-                // A null recInstance marks that no finished audio is loaded. deleteRecord relies
-                // on this to decide whether to reset the page to Init.
+                    throw new InvalidOperationException("Microphone cannot be in started state!");
+                // A null recInstance marks that no finished audio is loaded. Outside recording,
+                // deleteRecord relies on this to decide whether to reset the page to Init.
                 recInstance = null;
+                // the new take is recorded forwards, so a backwards Play has to reverse it again
+                lastBackwards = false;
                 // writing the empty wav header in memory stream
                 wavManager.WriteWavHeader(memoryStream, microphone.SampleRate);
                 // adjusting controls
                 recorderSetControls();
                 // set the progress bar
+                pbDuration.Value = 0;
                 txtPosition.Text = TimeSpan.FromMinutes(0).ToString(@"mm\:ss\.f");
                 txtDuration.Text = TimeSpan.FromMinutes(10).ToString(@"mm\:ss\.f");
                 // While recording, the bar spans the full ten-minute limit. It is shrunk to the
@@ -464,7 +467,7 @@ namespace FunnyRecorder
                 if (microphone.State == MicrophoneState.Stopped)
                     microphone.Start();
                 else
-                    new InvalidOperationException("Microphone cannot be in started state!");
+                    throw new InvalidOperationException("Microphone cannot be in started state!");
                 // adjusting controls
                 recorderSetControls();
             }
@@ -518,7 +521,7 @@ namespace FunnyRecorder
                                 // setting the RecordInstance
                                 recInstance = new RecordInstance(sfx.CreateInstance(), sfx.Duration);
                                 recInstance.Pitch = (float)sliderPitch.Value;
-                                recInstance.Volume = 1f;
+                                recInstance.Volume = (float)sliderVolume.Value;
                                 // duration manual set
                                 pbDuration.Maximum = sfx.Duration.TotalMilliseconds;
                                 // handling the RecordInstance events
@@ -535,13 +538,14 @@ namespace FunnyRecorder
                                 backwardsMemoryStream = new MemoryStream();
                                 backwardsMemoryStream.SetLength(0);
                                 var recData = memoryStream.ToArray();
-                                // The bytes run from the last one down to index 44, so the
-                                // reversed buffer carries no header and is passed to SoundEffect
-                                // from offset 0. For example, a 50-byte file yields 6 reversed
-                                // bytes.
-                                for (int i = recData.Length - 1; i >= 44; i--)
+                                // The 16-bit samples run from the last one down to index 44,
+                                // each keeping its byte order, so the reversed buffer carries no
+                                // header and is passed to SoundEffect from offset 0. For example,
+                                // a 50-byte file yields 6 reversed bytes.
+                                for (int i = recData.Length - 2; i >= 44; i -= 2)
                                 {
                                     backwardsMemoryStream.WriteByte(recData[i]);
+                                    backwardsMemoryStream.WriteByte(recData[i + 1]);
                                 }
                                 recData = backwardsMemoryStream.ToArray();
                                 var sfx = new SoundEffect(recData, 0, recData.Length,
@@ -601,9 +605,10 @@ namespace FunnyRecorder
                             backwardsMemoryStream = new MemoryStream();
                             backwardsMemoryStream.SetLength(0);
                             var recData = memoryStream.ToArray();
-                            for (int i = recData.Length - 1; i >= 44; i--)
+                            for (int i = recData.Length - 2; i >= 44; i -= 2)
                             {
                                 backwardsMemoryStream.WriteByte(recData[i]);
+                                backwardsMemoryStream.WriteByte(recData[i + 1]);
                             }
                             recData = backwardsMemoryStream.ToArray();
                             var sfx = new SoundEffect(recData, 0, recData.Length,
@@ -675,7 +680,7 @@ namespace FunnyRecorder
                 // setting the RecordInstance
                 recInstance = new RecordInstance(sfx.CreateInstance(), sfx.Duration);
                 recInstance.Pitch = (float)sliderPitch.Value;
-                recInstance.Volume = 1f;
+                recInstance.Volume = (float)sliderVolume.Value;
                 // duration manual set
                 pbDuration.Maximum = sfx.Duration.TotalMilliseconds;
                 // handling the RecordInstance events
@@ -687,6 +692,8 @@ namespace FunnyRecorder
                 txtDuration.Text = sfx.Duration.ToString(@"mm\:ss\.f");
                 // Future Record Instance is no more actual
                 actualRecInstance = false;
+                // for the next record, start count from the beginning
+                recordingTimeLast = maxRecordingTime;
             }
             else if (recorderState == RecorderState.Playing || recorderState == RecorderState.PlayingPause)
             {
@@ -770,8 +777,10 @@ namespace FunnyRecorder
                 if (isoStore.FileExists(selRecItem.Name))
                     isoStore.DeleteFile(selRecItem.Name);
             }
-            // if the actual record was deleted, this have to be set like it wouldn't be anything
-            if (recInstance == null)
+            // if the actual record was deleted, this have to be set like it wouldn't be anything;
+            // a take being recorded keeps its state
+            if (recInstance == null && recorderState != RecorderState.Recording
+                && recorderState != RecorderState.RecordingPause)
             {
                 recorderState = RecorderState.Init;
                 recorderSetControls();
@@ -1101,22 +1110,31 @@ namespace FunnyRecorder
                 RecordItem oldFile = records.First(r => r.Name == name);
                 records.Remove(oldFile);
             }
+            // saving the memory stream in isolated storage with name; a name that the storage
+            // refuses is shown as an error, and the list gains no item
+            try
+            {
+                using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
+                {
+                    using (var fileStream = new IsolatedStorageFileStream(
+                        name, FileMode.Create, isoStore))
+                    {
+                        byte[] data = memoryStream.ToArray();
+                        fileStream.Write(data, 0, data.Length);
+                    }
+                }
+            }
+            catch (IsolatedStorageException ex)
+            {
+                MessageBox.Show(ex.Message, AppResources.txtError, MessageBoxButton.OK);
+                return;
+            }
             records.Add(new RecordItem
             {
                 Name = name,
                 Duration = recInstance.Duration,
                 Size = (int)memoryStream.Length
             });
-            // saving the memory stream in isolated storage with name
-            using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
-            {
-                using (var fileStream = new IsolatedStorageFileStream(
-                    name, FileMode.Create, isoStore))
-                {
-                    byte[] data = memoryStream.ToArray();
-                    fileStream.Write(data, 0, data.Length);
-                }
-            }
             // saving the records list
             RecordsCollection.SaveToStorage(records);
         }
@@ -1153,13 +1171,23 @@ namespace FunnyRecorder
             // renaming in isolated storage
             if (new_name != old_name)
             {
-                using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
+                try
                 {
-                    // delete existed
-                    if (isoStore.FileExists(new_name))
-                        isoStore.DeleteFile(new_name);
-                    // rename
-                    isoStore.MoveFile(old_name, new_name);
+                    using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
+                    {
+                        // delete existed
+                        if (isoStore.FileExists(new_name))
+                            isoStore.DeleteFile(new_name);
+                        // rename
+                        isoStore.MoveFile(old_name, new_name);
+                    }
+                }
+                catch (IsolatedStorageException ex)
+                {
+                    // a name that the storage refuses leaves the record as it was
+                    file.Name = old_name;
+                    MessageBox.Show(ex.Message, AppResources.txtError, MessageBoxButton.OK);
+                    return;
                 }
             }
             // saving the records list

@@ -84,10 +84,10 @@ namespace FunnyRecorder
             else if(lastState == SoundState.Playing && State == SoundState.Stopped)
             {
                 // This runs once per natural end, because timerStopped then blocks later ticks.
+                Position = TimeSpan.Zero;
+
                 if (RecordEnded != null)
                 {
-                    Position = TimeSpan.Zero;
-
                     RecordEnded(this, new EventArgs());
                 }
 
