@@ -929,11 +929,11 @@ namespace FunnyRecorder
                 recordName.MaxLength = 40;
                 recordName.GotFocus += new RoutedEventHandler(recordName_GotFocus);
                 Border brd = new Border();
-                brd.BorderBrush = (Brush)((App)Application.Current).Resources["PhoneBorderBrush"];
+                brd.BorderBrush = (Brush)Application.Current.Resources["PhoneBorderBrush"];
                 brd.BorderThickness = new Thickness(3);
                 brd.Width = 430;
                 StackPanel container = new StackPanel();
-                container.Background = (Brush)((App)Application.Current).Resources["PhoneBackgroundBrush"];
+                container.Background = (Brush)Application.Current.Resources["PhoneBackgroundBrush"];
                 Button btn = new Button();
                 btn.Content = AppResources.btnSave;
                 btn.Margin = new Thickness(5);
@@ -946,7 +946,7 @@ namespace FunnyRecorder
                 btnOth.Width = 150;
                 TextBlock tbInfo = new TextBlock();
                 tbInfo.Text = AppResources.txtEnterName;
-                tbInfo.Style = (Style)((App)Application.Current).Resources["PhoneTextTitle3Style"];
+                tbInfo.Style = (Style)Application.Current.Resources["PhoneTextTitle3Style"];
                 tbInfo.Margin = new Thickness(10, 5, 0, 5);
                 container.Children.Add(tbInfo);
                 container.Children.Add(recordName);
@@ -978,14 +978,14 @@ namespace FunnyRecorder
                 // popup
                 uploadingPopup = new Popup();
                 Border brd = new Border();
-                brd.BorderBrush = (Brush)((App)Application.Current).Resources["PhoneBorderBrush"];
+                brd.BorderBrush = (Brush)Application.Current.Resources["PhoneBorderBrush"];
                 brd.BorderThickness = new Thickness(0);
                 brd.Width = 480;
                 StackPanel container = new StackPanel();
-                container.Background = (Brush)((App)Application.Current).Resources["PhoneBackgroundBrush"];
+                container.Background = (Brush)Application.Current.Resources["PhoneBackgroundBrush"];
                 TextBlock tbInfo = new TextBlock();
                 tbInfo.Text = Environment.NewLine + AppResources.txtUploading + Environment.NewLine;
-                tbInfo.Style = (Style)((App)Application.Current).Resources["PhoneTextTitle2Style"];
+                tbInfo.Style = (Style)Application.Current.Resources["PhoneTextTitle2Style"];
                 tbInfo.Margin = new Thickness(10, 5, 0, 5);
                 tbInfo.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
                 container.Children.Add(tbInfo);
@@ -1023,11 +1023,11 @@ namespace FunnyRecorder
                 newName.MaxLength = 40;
                 newName.GotFocus += new RoutedEventHandler(newName_GotFocus);
                 Border brd = new Border();
-                brd.BorderBrush = (Brush)((App)Application.Current).Resources["PhoneBorderBrush"];
+                brd.BorderBrush = (Brush)Application.Current.Resources["PhoneBorderBrush"];
                 brd.BorderThickness = new Thickness(3);
                 brd.Width = 430;
                 StackPanel container = new StackPanel();
-                container.Background = (Brush)((App)Application.Current).Resources["PhoneBackgroundBrush"];
+                container.Background = (Brush)Application.Current.Resources["PhoneBackgroundBrush"];
                 Button btn = new Button();
                 btn.Content = "ok";
                 btn.Margin = new Thickness(5);
@@ -1040,7 +1040,7 @@ namespace FunnyRecorder
                 btnOth.Width = 150;
                 TextBlock tbInfo = new TextBlock();
                 tbInfo.Text = AppResources.txtEnterName;
-                tbInfo.Style = (Style)((App)Application.Current).Resources["PhoneTextTitle3Style"];
+                tbInfo.Style = (Style)Application.Current.Resources["PhoneTextTitle3Style"];
                 tbInfo.Margin = new Thickness(10, 5, 0, 5);
                 container.Children.Add(tbInfo);
                 container.Children.Add(newName);
