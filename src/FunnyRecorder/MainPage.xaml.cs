@@ -169,8 +169,7 @@ namespace FunnyRecorder
             maxRecordingTime = TimeSpan.FromMinutes(10).TotalMilliseconds;
             recordingTimeLast = maxRecordingTime;
             // setting the duration label text
-            txtDuration.Text = TimeSpan.FromMinutes(
-                10).ToString(@"mm\:ss\.f");
+            txtDuration.Text = TimeSpan.FromMilliseconds(maxRecordingTime).ToString(@"mm\:ss\.f");
             
             // disabling backwards toggle button
             tglBackwards.Visibility = System.Windows.Visibility.Collapsed;
@@ -181,9 +180,8 @@ namespace FunnyRecorder
         {
             microphone.GetData(audioBuffer);
             memoryStream.Write(audioBuffer, 0, audioBuffer.Length);
-            // This adds 100 because BufferDuration is 100 ms. If the buffer duration changes, this
-            // step must change with it, or the bar and the countdown below drift apart.
-            pbDuration.Value += 100;
+            // The bar advances by one BufferDuration, as the countdown below does.
+            pbDuration.Value += microphone.BufferDuration.TotalMilliseconds;
             txtPosition.Text = TimeSpan.FromMilliseconds(pbDuration.Value).ToString(@"mm\:ss\.f");
             // The countdown starts at 600000 ms, so recording stops on its own after 6000 buffers
             // of 100 ms.
@@ -453,11 +451,11 @@ namespace FunnyRecorder
                 recorderSetControls();
                 // set the progress bar
                 pbDuration.Value = 0;
-                txtPosition.Text = TimeSpan.FromMinutes(0).ToString(@"mm\:ss\.f");
-                txtDuration.Text = TimeSpan.FromMinutes(10).ToString(@"mm\:ss\.f");
+                txtPosition.Text = TimeSpan.Zero.ToString(@"mm\:ss\.f");
+                txtDuration.Text = TimeSpan.FromMilliseconds(maxRecordingTime).ToString(@"mm\:ss\.f");
                 // While recording, the bar spans the full ten-minute limit. It is shrunk to the
                 // real duration once the SoundEffect exists.
-                pbDuration.Maximum = TimeSpan.FromMinutes(10).TotalMilliseconds;
+                pbDuration.Maximum = maxRecordingTime;
             }
             else if (recorderState == RecorderState.RecordingPause)
             {
@@ -707,7 +705,7 @@ namespace FunnyRecorder
             else
                 throw new InvalidOperationException("Stop button must be disabled in this state!");
             // set the progress bar
-            txtPosition.Text = TimeSpan.FromSeconds(0).ToString(@"mm\:ss\.f");
+            txtPosition.Text = TimeSpan.Zero.ToString(@"mm\:ss\.f");
             pbDuration.Value = 0;
         }
 
@@ -1259,7 +1257,7 @@ namespace FunnyRecorder
                     containerSettings.Visibility = System.Windows.Visibility.Visible;
                     // set the progress bar
                     pbDuration.Value = 0;
-                    txtPosition.Text = TimeSpan.FromSeconds(0).ToString(@"mm\:ss\.f");
+                    txtPosition.Text = TimeSpan.Zero.ToString(@"mm\:ss\.f");
                 });
             }
             else

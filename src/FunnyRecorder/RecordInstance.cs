@@ -67,11 +67,11 @@ namespace FunnyRecorder
                 // 100 ms and pitch -1 adds 50 ms.
                 if(Pitch >= 1.0f)
                 {
-                    delay = 100.0f + Pitch * 100.0f;
+                    delay = tickInterval + Pitch * tickInterval;
                 }
                 else
                 {
-                    delay = 100.0f + Pitch * 100.0f / 2.0f;
+                    delay = tickInterval + Pitch * tickInterval / 2.0f;
                 }
 
 
