@@ -1273,8 +1273,7 @@ namespace FunnyRecorder
                 this.Dispatcher.BeginInvoke(delegate
                 {
                     pbDuration.Value = e.Position.TotalMilliseconds;
-                    txtPosition.Text = TimeSpan.FromMilliseconds(
-                        e.Position.TotalMilliseconds).ToString(@"mm\:ss\.f");
+                    txtPosition.Text = e.Position.ToString(@"mm\:ss\.f");
                 });
             else
                 this.Dispatcher.BeginInvoke(delegate

@@ -42,8 +42,6 @@ namespace FunnyRecorder
             // timerStopped. Callbacks run on a thread-pool thread, so handlers are not on the UI
             // thread.
             timer = new Timer(tc, null, tickInterval, tickInterval);
-
-            time = DateTime.Now;
         }
 
         // position operations
@@ -54,10 +52,6 @@ namespace FunnyRecorder
             {
                 return;
             }
-
-            TimeSpan diff = DateTime.Now - time;
-
-            time = DateTime.Now;
 
             if (State == SoundState.Playing)
             {
@@ -168,7 +162,6 @@ namespace FunnyRecorder
 
         private Timer timer = null;
         private bool timerStopped = true;
-        private DateTime time;
         private SoundState lastState;
 
         #endregion
